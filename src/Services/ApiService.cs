@@ -50,6 +50,16 @@ public class ApiService
         Client.DefaultRequestHeaders.UserAgent.ParseAdd("ValdaLixDesktop/2.6.0 (Windows NT 10.0; Win64; x64)");
     }
 
+    /// <summary>
+    /// Where the environment variable VALDALIX_SERVER is set (e.g. http://127.0.0.1:5080), the
+    /// URL's path and query go to that address instead of the URL's own host.
+    /// </summary>
+    public static string ServiceUrl(string url)
+    {
+        string? server = Environment.GetEnvironmentVariable("VALDALIX_SERVER");
+        return string.IsNullOrEmpty(server) ? url : server.TrimEnd('/') + new Uri(url).PathAndQuery;
+    }
+
     // 1. Login with the backend
     public async Task<LoginResult> LoginAsync(string email, string password)
     {
@@ -64,7 +74,7 @@ public class ApiService
             };
 
             var content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
-            var response = await Client.PostAsync("https://vpn-backend.example/api/vpn/login", content);
+            var response = await Client.PostAsync(ServiceUrl("https://vpn-backend.example/api/vpn/login"), content);
             var responseString = await response.Content.ReadAsStringAsync();
 
             using var doc = JsonDocument.Parse(responseString);
@@ -120,7 +130,7 @@ public class ApiService
     {
         try
         {
-            var request = new HttpRequestMessage(HttpMethod.Post, "https://peer-registry.example/app/peer.php");
+            var request = new HttpRequestMessage(HttpMethod.Post, ServiceUrl("https://peer-registry.example/app/peer.php"));
             request.Headers.Add("X-API-Key", "YOUR_PEER_API_KEY");
 
             var formData = new List<KeyValuePair<string, string>>
@@ -178,7 +188,7 @@ public class ApiService
 
         try
         {
-            var request = new HttpRequestMessage(HttpMethod.Post, "https://vpn-backend.example/api/vpn/connect");
+            var request = new HttpRequestMessage(HttpMethod.Post, ServiceUrl("https://vpn-backend.example/api/vpn/connect"));
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
             var payload = new
@@ -202,7 +212,7 @@ public class ApiService
 
         try
         {
-            var request = new HttpRequestMessage(HttpMethod.Post, "https://vpn-backend.example/api/vpn/disconnect");
+            var request = new HttpRequestMessage(HttpMethod.Post, ServiceUrl("https://vpn-backend.example/api/vpn/disconnect"));
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             await Client.SendAsync(request);
         }
@@ -216,7 +226,7 @@ public class ApiService
 
         try
         {
-            var request = new HttpRequestMessage(HttpMethod.Get, "https://vpn-backend.example/api/vpn/me");
+            var request = new HttpRequestMessage(HttpMethod.Get, ServiceUrl("https://vpn-backend.example/api/vpn/me"));
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
             var response = await Client.SendAsync(request);
@@ -269,7 +279,7 @@ public class ApiService
     {
         try
         {
-            var response = await Client.GetAsync("https://api.ipify.org?format=json");
+            var response = await Client.GetAsync(ServiceUrl("https://api.ipify.org?format=json"));
             if (response.IsSuccessStatusCode)
             {
                 var jsonString = await response.Content.ReadAsStringAsync();

@@ -1,0 +1,10 @@
+namespace ValdaLix.Models;
+
+public enum VpnConnectionState
+{
+    Disconnected,
+    Connecting,
+    Connected,
+    Paused,
+    Disconnecting
+}
