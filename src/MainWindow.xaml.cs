@@ -93,6 +93,12 @@ public partial class MainWindow : Window
                 catch { }
             }
 
+            // The tunnel's own gate keeps this behind the subscription check.
+            if (_settingsService.Current.ConnectOnStartup)
+            {
+                await _tunnelService.ConnectAsync();
+            }
+
             // Check for software updates on startup
             _updateService.CheckForUpdateAsync();
         };

@@ -114,9 +114,7 @@ namespace ValdaLix.Views
             Dispatcher.Invoke(() =>
             {
                 var ts = TimeSpan.FromSeconds(seconds);
-                // The "hh" format shows only the hours component and drops whole days. For
-                // example, 90000 s (1 day 1 h) displays as "01:00:00".
-                TxtDuration.Text = ts.ToString(@"hh\:mm\:ss");
+                TxtDuration.Text = $"{(long)ts.TotalHours:D2}:{ts.Minutes:D2}:{ts.Seconds:D2}";
             });
         }
 
@@ -181,6 +179,7 @@ namespace ValdaLix.Views
                     BorderTimer.Visibility = Visibility.Collapsed;
                     BtnConnect.Visibility = Visibility.Collapsed;
                     BorderConnecting.Visibility = Visibility.Visible;
+                    TxtConnectingMsg.Text = "Connecting...";
                     PanelConnectedActions.Visibility = Visibility.Collapsed;
                     PanelPausedActions.Visibility = Visibility.Collapsed;
                     break;
