@@ -77,7 +77,8 @@ public class ApiService
             var response = await Client.PostAsync(ServiceUrl("https://vpn-backend.example/api/vpn/login"), content);
             var responseString = await response.Content.ReadAsStringAsync();
 
-            using var doc = JsonDocument.Parse(responseString);
+            // An error page that isn't JSON gets the same defaults as an error without a message.
+            using var doc = JsonDocument.Parse(!response.IsSuccessStatusCode && !responseString.TrimStart().StartsWith('{') ? "{}" : responseString);
             var root = doc.RootElement;
 
             if (response.IsSuccessStatusCode)
@@ -125,9 +126,10 @@ public class ApiService
         }
     }
 
-    // 2. Register WireGuard Peer on VPS (using demo fallback)
+    // 2. Register WireGuard Peer on VPS
     public async Task<PeerRegisterResult> RegisterPeerOnVpsAsync(string publicKey, string targetCountry)
     {
+        string error = "the registry refused the peer";
         try
         {
             var request = new HttpRequestMessage(HttpMethod.Post, ServiceUrl("https://peer-registry.example/app/peer.php"));
@@ -168,16 +170,13 @@ public class ApiService
                 }
             }
         }
-        catch (Exception) { }
+        catch (Exception ex) { error = ex.Message; }
 
-        // Fallback demo assigned endpoint
+        // No endpoint is assigned when the registry fails or refuses the peer.
         return new PeerRegisterResult
         {
-            Success = true,
-            ClientIp = "10.66.1." + Random.Shared.Next(10, 240),
-            PublicIp = "203.0.113.157",
-            Country = "",
-            City = ""
+            Success = false,
+            ErrorMessage = "Peer registration failed: " + error
         };
     }
 

@@ -12,6 +12,7 @@ public class SettingsService
     private static readonly string SettingsFile = Path.Combine(AppDataFolder, "settings.json");
 
     public UserSettings Current { get; private set; }
+    private bool _keepSettingsFile;
 
     public SettingsService()
     {
@@ -40,7 +41,13 @@ public class SettingsService
                     return settings;
             }
         }
-        catch (Exception) { }
+        catch (Exception)
+        {
+            // An existing file that can't be read is moved aside rather than overwritten; while it
+            // can't be moved either, nothing is saved over it.
+            try { File.Move(SettingsFile, SettingsFile + ".bak", true); }
+            catch (Exception) { _keepSettingsFile = true; }
+        }
         
         // A missing, unreadable or null-valued file gives default settings, which then triggers
         // key generation.
@@ -49,6 +56,7 @@ public class SettingsService
 
     public void Save()
     {
+        if (_keepSettingsFile) return;
         try
         {
             Directory.CreateDirectory(AppDataFolder);

@@ -33,6 +33,18 @@ public class SettingsServiceTests
     }
 
     [Fact]
+    public void UnreadableSettingsFileIsKeptAsideInsteadOfOverwritten()
+    {
+        string file = Path.Combine(TestEnvironment.FreshSettings().GetAppDataPath(), "settings.json");
+        string unreadable = File.ReadAllText(file).Replace("\"IsLoggedIn\": false", "\"IsLoggedIn\": \"no\"");
+        File.WriteAllText(file, unreadable);
+
+        Assert.NotEmpty(new SettingsService().Current.DevicePrivateKey);
+
+        Assert.Equal(unreadable, File.ReadAllText(file + ".bak"));
+    }
+
+    [Fact]
     public void ChosenLocationPersists()
     {
         TestEnvironment.FreshSettings().UpdateSelectedServer("United States", "US", "Miami", "🇺🇸");

@@ -147,9 +147,14 @@ public class TunnelServiceTests
     }
 
     [Fact]
-    public async Task FailingTunnelHostLeadsBackToDisconnected()
+    public async Task FailingRegistryOrTunnelHostLeadsBackToDisconnected()
     {
         var (_, tunnel) = await SignedInAndPaidAsync();
+
+        using (TestEnvironment.Setting("VALDALIX_SERVER", "http://127.0.0.1:9"))
+            await tunnel.ConnectAsync();
+        Assert.False(TestEnvironment.TunnelInstalled());
+        Assert.False((await new ApiService().RegisterPeerOnVpsAsync("", "SG")).Success);
 
         using (TestEnvironment.Setting("PATH", "/nonexistent"))
             await tunnel.ConnectAsync();
@@ -157,6 +162,6 @@ public class TunnelServiceTests
         using (TestEnvironment.Setting("WIREGUARD_STANDIN_DIR", "/dev/null/tunnels"))
             await tunnel.ConnectAsync();
 
-        Assert.Equal(new[] { Connecting, Disconnected, Connecting, Disconnected }, _states);
+        Assert.Equal(new[] { Connecting, Disconnected, Connecting, Disconnected, Connecting, Disconnected }, _states);
     }
 }
