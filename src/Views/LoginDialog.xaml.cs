@@ -98,24 +98,27 @@ public partial class LoginDialog : Window
 
         StopBrowserListener();
 
+        CancellationTokenSource? authCts = null;
+        // Only the callback that carries this value back comes from the sign-in that opened the browser.
+        string state = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
         try
         {
             _httpListener = new HttpListener();
             _httpListener.Prefixes.Add("http://127.0.0.1:48231/");
             _httpListener.Start();
 
-            _authCts = new CancellationTokenSource(TimeSpan.FromMinutes(3));
+            authCts = _authCts = new CancellationTokenSource(TimeSpan.FromMinutes(3));
 
             // Start browser to open
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
             {
-                FileName = "https://vpnportal.example/desktop-auth",
+                FileName = "https://vpnportal.example/desktop-auth?state=" + state,
                 UseShellExecute = true
             });
 
             // Wait for callback HTTP request
             var listenTask = _httpListener.GetContextAsync();
-            var delayTask = Task.Delay(Timeout.Infinite, _authCts.Token);
+            var delayTask = Task.Delay(Timeout.Infinite, authCts.Token);
 
             var firstCompleted = await Task.WhenAny(listenTask, delayTask);
             if (firstCompleted == listenTask)
@@ -137,7 +140,7 @@ public partial class LoginDialog : Window
                 await resp.OutputStream.WriteAsync(buffer, 0, buffer.Length);
                 resp.OutputStream.Close();
 
-                if (!string.IsNullOrEmpty(token) || !string.IsNullOrEmpty(email))
+                if (!string.IsNullOrEmpty(token) && request.QueryString["state"] == state)
                 {
                     var current = _settingsService.Current;
                     current.IsLoggedIn = true;
@@ -168,6 +171,8 @@ public partial class LoginDialog : Window
                     this.Close();
                 }
             }
+            // The delay ends only by cancellation: the timeout throws here, a newer sign-in or closing does not.
+            else if (_authCts == authCts) await delayTask;
         }
         catch (OperationCanceledException)
         {
@@ -181,7 +186,8 @@ public partial class LoginDialog : Window
         }
         finally
         {
-            StopBrowserListener();
+            // A newer sign-in's listener is left running.
+            if (_authCts == authCts) StopBrowserListener();
         }
     }
 
