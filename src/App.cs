@@ -74,7 +74,7 @@ public partial class App : Application
                         {
                             mw.RestoreWindow();
                         }
-                    }), System.Array.Empty<object>());
+                    }));
                 },
                 null,
                 -1,
