@@ -47,7 +47,7 @@ public class ApiService
     static ApiService()
     {
         Client = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
-        Client.DefaultRequestHeaders.UserAgent.ParseAdd("ValdaLixDesktop/2.6.0 (Windows NT 10.0; Win64; x64)");
+        Client.DefaultRequestHeaders.UserAgent.ParseAdd($"ValdaLixDesktop/{UpdateService.CurrentVersion} (Windows NT 10.0; Win64; x64)");
     }
 
     /// <summary>
@@ -60,7 +60,7 @@ public class ApiService
         return string.IsNullOrEmpty(server) ? url : server.TrimEnd('/') + new Uri(url).PathAndQuery;
     }
 
-    // 1. Login with the backend
+    // Login with the backend
     public async Task<LoginResult> LoginAsync(string email, string password)
     {
         try
@@ -126,7 +126,7 @@ public class ApiService
         }
     }
 
-    // 2. Register WireGuard Peer on VPS
+    // Register WireGuard Peer on VPS
     public async Task<PeerRegisterResult> RegisterPeerOnVpsAsync(string publicKey, string targetCountry)
     {
         string error = "the registry refused the peer";
@@ -180,7 +180,7 @@ public class ApiService
         };
     }
 
-    // 3. Send connection stats to the backend
+    // Send connection stats to the backend
     public async Task NotifyBackendConnectAsync(string token, string countryCode, string cityCode)
     {
         if (string.IsNullOrEmpty(token)) return;
@@ -204,7 +204,7 @@ public class ApiService
         catch (Exception) { }
     }
 
-    // 4. Notify backend disconnect
+    // Notify backend disconnect
     public async Task NotifyBackendDisconnectAsync(string token)
     {
         if (string.IsNullOrEmpty(token)) return;
@@ -218,7 +218,7 @@ public class ApiService
         catch (Exception) { }
     }
 
-    // 5. Fetch User Profile Details (Subscription Dates & Plans)
+    // Fetch User Profile Details (Subscription Dates & Plans)
     public async Task<UserProfileResult> FetchUserProfileAsync(string token)
     {
         if (string.IsNullOrEmpty(token)) return new UserProfileResult { Success = false };
@@ -273,7 +273,7 @@ public class ApiService
     }
 
 
-    // 6. Fetch Real-Time Public IP
+    // Fetch Real-Time Public IP
     public async Task<string> FetchPublicIpAsync()
     {
         try
